@@ -127,10 +127,7 @@ namespace PipeConnect.WebClient.Tests
         [Fact]
         public void NavigationGuardAllowsOnlyHttpsOnTheHomeHost()
         {
-            StartServer();
-            ShowForm();
-            PumpUntil(() => !LoadingPanel.Visible);
-            CoreWebView2 core = WebView.CoreWebView2;
+            CoreWebView2 core = ShowHomePage();
             bool cancelled = false;
             core.NavigationStarting += (_, e) => cancelled = e.Cancel;
 
@@ -156,10 +153,7 @@ namespace PipeConnect.WebClient.Tests
         [Fact]
         public void PopupsNeverOpenAndOnlyTheHomeHostLoadsInTheSameView()
         {
-            StartServer();
-            ShowForm();
-            PumpUntil(() => !LoadingPanel.Visible);
-            CoreWebView2 core = WebView.CoreWebView2;
+            CoreWebView2 core = ShowHomePage();
             var started = new List<string>();
             int completed = 0;
             core.NavigationStarting += (_, e) => started.Add(e.Uri);
@@ -181,11 +175,7 @@ namespace PipeConnect.WebClient.Tests
         [Fact]
         public void EveryPermissionRequestIsDenied()
         {
-            StartServer();
-            ShowForm();
-            PumpUntil(() => !LoadingPanel.Visible);
-
-            Assert.Equal(CoreWebView2PermissionState.Deny, WebView.CoreWebView2.RequestPermission());
+            Assert.Equal(CoreWebView2PermissionState.Deny, ShowHomePage().RequestPermission());
         }
 
         private void ShowForm()
@@ -194,6 +184,14 @@ namespace PipeConnect.WebClient.Tests
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             _form = new WebClientForm();
             _form.Show();
+        }
+
+        private CoreWebView2 ShowHomePage()
+        {
+            StartServer();
+            ShowForm();
+            PumpUntil(() => !LoadingPanel.Visible);
+            return WebView.CoreWebView2;
         }
 
         private void StartServer()
