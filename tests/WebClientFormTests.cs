@@ -29,6 +29,7 @@ namespace PipeConnect.WebClient.Tests
         private readonly string _dataFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly HttpListener _server = new HttpListener();
         private readonly List<string> _requests = new List<string>();
+        private readonly ManualResetEventSlim _answer = new ManualResetEventSlim(true);
         private WebClientForm _form;
 
         public WebClientFormTests()
@@ -53,6 +54,7 @@ namespace PipeConnect.WebClient.Tests
         public void Dispose()
         {
             _form?.Dispose();
+            _answer.Set();
             _server.Close();
             Directory.Delete(_dataFolder, true);
         }
@@ -60,6 +62,9 @@ namespace PipeConnect.WebClient.Tests
         [Fact]
         public void StartShowsLoadingScreenThenHomePage()
         {
+            // Under Mono, Show may already pump the page's answer; held back, it can't hide the
+            // loading screen before it is checked.
+            _answer.Reset();
             StartServer();
             ShowForm();
 
@@ -70,6 +75,7 @@ namespace PipeConnect.WebClient.Tests
             Assert.True(LoadingPanel.Visible);
             Assert.Equal("Loading game…", Field<Label>("_loadingStatusLabel").Text);
 
+            _answer.Set();
             PumpUntil(() => !LoadingPanel.Visible);
 
             Assert.Equal(new[] { "GET /app.html" }, _requests);
@@ -210,6 +216,7 @@ namespace PipeConnect.WebClient.Tests
                             _requests.Add(context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery);
                         }
 
+                        _answer.Wait();
                         byte[] page = Encoding.UTF8.GetBytes(PageText);
                         context.Response.OutputStream.Write(page, 0, page.Length);
                         context.Response.Close();
